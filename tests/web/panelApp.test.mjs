@@ -1,0 +1,109 @@
+import { test, before, after } from "node:test";
+import assert from "node:assert/strict";
+import { openPage } from "./page.mjs";
+
+let browser, page;
+before(async () => ({ browser, page } = await openPage()));
+after(() => browser.close());
+
+const app = (fn, ...args) => page.evaluate(fn, args);
+const reset = () => app(() => { window.panelApp.createAutomaticDocument([{}]); window.panelApp.clearPage(); window.posted.length = 0; });
+const lastState = () => app(() => window.posted.filter((m) => m.type === "page-state").at(-1));
+const decodedSize = (dataUrl) => app(([url]) => new Promise((done) => { const img = new Image(); img.onload = () => done([img.naturalWidth, img.naturalHeight]); img.src = url; }), dataUrl);
+const PIXEL = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==";
+
+test("generate lays the asked panels inside the inner frame in reading order", async () => {
+  await reset();
+  for (const readingOrderLeft of [true, false]) {
+    await app(() => window.panelApp.clearPage());
+    const panels = await app(([left]) => {
+      window.panelApp.generate({ noOfPanels: 6, vanishing: 0, dynamic: 0, verticalRatio: 0, readingOrderLeft: left });
+      return window.panelApp.doc.pages[0].panels.map((p) => p.poly);
+    }, readingOrderLeft);
+    assert.equal(panels.length, 6);
+    // Default page 148 x 210 with a 125 x 180 frame, wider margin on the left page's right side.
+    for (const [x, y] of panels.flat()) assert.ok(x >= 9.2 - 1e-6 && x <= 134.2 + 1e-6 && y >= 15 - 1e-6 && y <= 195 + 1e-6);
+    const centres = panels.map((poly) => [poly.reduce((s, p) => s + p[0], 0) / 4, poly.reduce((s, p) => s + p[1], 0) / 4]);
+    const firstRow = centres.filter(([, y]) => Math.abs(y - centres[0][1]) < 1);
+    if (firstRow.length > 1) assert.ok(readingOrderLeft ? firstRow[0][0] < firstRow[1][0] : firstRow[0][0] > firstRow[1][0]);
+  }
+  assert.deepEqual(await lastState(), { type: "page-state", canGenerate: false });
+});
+
+test("addPage makes an empty current page; clearPage empties it and posts page-state", async () => {
+  await reset();
+  await app(() => window.panelApp.generate({ noOfPanels: 3 }));
+  await app(() => window.panelApp.addPage("right", { noOfPanels: 4 }));
+  const doc = await app(() => ({ count: window.panelApp.doc.pages.length, current: window.panelApp.doc.current, panels: window.panelApp.doc.pages.map((p) => p.panels.length), left: window.panelApp.doc.pages[1].settings.isLeftPage }));
+  assert.deepEqual(doc, { count: 2, current: 1, panels: [3, 0], left: false });
+  assert.equal((await lastState()).canGenerate, true);
+  await app(() => { window.panelApp.doc.current = 0; window.panelApp.clearPage(); });
+  assert.equal(await app(() => window.panelApp.doc.pages[0].panels.length), 0);
+  assert.equal((await lastState()).canGenerate, true);
+});
+
+test("exportImage gives PNG and JPEG of the page plus bleed", async () => {
+  await reset();
+  await app(() => window.panelApp.generate({ noOfPanels: 2, pageWidth: 100, pageHeight: 150, bleed: 5 }));
+  for (const [format, prefix] of [["png", "data:image/png;"], ["jpeg", "data:image/jpeg;"]]) {
+    const url = await app(([f]) => window.panelApp.exportImage(f), format);
+    assert.ok(url.startsWith(prefix));
+    const [w, h] = await decodedSize(url);
+    assert.ok(Math.abs(w / h - 110 / 160) < 0.01);
+  }
+});
+
+test("createAutomaticDocument returns per-page panel targets in multiples of 64", async () => {
+  const targets = await app(() => window.panelApp.createAutomaticDocument([{ noOfPanels: 3 }, { noOfPanels: 5, isLeftPage: false }]));
+  assert.deepEqual(targets.map((t) => t.panels.length), [3, 5]);
+  for (const { width, height } of targets.flatMap((t) => t.panels)) {
+    assert.equal(width % 64, 0);
+    assert.equal(height % 64, 0);
+    assert.equal(Math.max(width, height), 1024);
+  }
+  assert.equal(new Set(targets.flatMap((t) => [t.pageId, ...t.panels.map((p) => p.panelId)])).size, 10);
+});
+
+test("addAutomaticBalloonsToPanel places balloons with tails, and rejects unknown panels", async () => {
+  const [{ pageId, panels: [{ panelId }] }] = await app(() => window.panelApp.createAutomaticDocument([{ noOfPanels: 1, vanishing: 0 }]));
+  const balloons = [
+    { presetId: "speech-oval", text: "Run!", placement: "top-left", speaker: "Aki", speakerPlacement: "bottom-right", anchorX: 0.5, anchorY: 1 },
+    { presetId: "caption-box", text: "Later.", placement: "bottom-left", speaker: "narrator", speakerPlacement: "bottom-left" },
+  ];
+  assert.equal(await app(([a, b, c]) => window.panelApp.addAutomaticBalloonsToPanel(a, b, c), pageId, panelId, balloons), true);
+  const placed = await app(() => window.panelApp.doc.pages[0].panels[0].balloons);
+  assert.deepEqual(placed.map((b) => b.text), ["Run!", "Later."]);
+  assert.ok(Math.abs(placed[0].tail[0] - 71.7) < 1e-9 && placed[0].tail[1] === 195);
+  assert.equal(placed[1].tail, null);
+  assert.equal(await app(([a, c]) => window.panelApp.addAutomaticBalloonsToPanel(a, 9999, c), pageId, balloons), false);
+});
+
+test("exportBubblePreviewImages draws all 20 presets", async () => {
+  const previews = await app(() => window.panelApp.exportBubblePreviewImages());
+  assert.equal(new Set(previews.map((p) => p.id)).size, 20);
+  assert.ok(previews.every((p) => p.dataUrl.startsWith("data:image/png;base64,")));
+});
+
+test("host-drop puts an image or a balloon into the panel under the point, or reports an error", async () => {
+  await reset();
+  await app(() => window.panelApp.generate({ noOfPanels: 1, vanishing: 0 }));
+  const box = await page.locator("#pages canvas").boundingBox();
+  const centre = { x: box.x + box.width / 2, y: box.y + box.height / 2 };
+  await app(([p, url]) => window.deliver({ type: "host-drop", x: p.x, y: p.y, files: [{ name: "a.png", contentType: "image/png", dataUrl: url }], presetId: null }), centre, PIXEL);
+  await app(([p]) => window.deliver({ type: "host-drop", x: p.x, y: p.y, files: [], presetId: "scream-burst" }), centre);
+  const panel = await app(() => { const p = window.panelApp.doc.pages[0].panels[0]; return { image: p.image?.src, balloons: p.balloons.map((b) => b.presetId) }; });
+  assert.deepEqual(panel, { image: PIXEL, balloons: ["scream-burst"] });
+  await app(() => window.deliver({ type: "host-drop", x: 2, y: 2, files: [], presetId: "speech-oval" }));
+  assert.equal((await app(() => window.posted.at(-1))).type, "host-drop-error");
+});
+
+test("placePanelImage and anima-preview update the panel", async () => {
+  const [{ pageId, panels: [{ panelId }] }] = await app(() => window.panelApp.createAutomaticDocument([{ noOfPanels: 2 }]));
+  await app(([a, b, url]) => window.deliver({ type: "anima-preview", pageId: a, panelId: b, dataUrl: url, busy: true }), pageId, panelId, PIXEL);
+  const state = () => app(() => { const p = window.panelApp.doc.pages[0].panels[0]; return { image: p.image?.src ?? null, preview: p.preview?.src ?? null, busy: p.busy }; });
+  assert.deepEqual(await state(), { image: null, preview: PIXEL, busy: true });
+  await app(([a, b]) => window.deliver({ type: "anima-preview", pageId: a, panelId: b, dataUrl: null, busy: false }), pageId, panelId);
+  assert.equal(await app(([a, b, url]) => window.panelApp.placePanelImage(a, b, { name: "p.png", contentType: "image/png", dataUrl: url }, []), pageId, panelId, PIXEL), true);
+  assert.deepEqual(await state(), { image: PIXEL, preview: null, busy: false });
+  assert.equal(await app(([a, url]) => window.panelApp.placePanelImage(a, 9999, { dataUrl: url }, []), pageId, PIXEL), false);
+});

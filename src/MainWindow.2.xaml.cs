@@ -299,8 +299,8 @@ namespace MangaPanelGeneratorWin
             }
 
             UpdateChatDrawerAssetState("Generate in " + provider.DisplayName + ", then drag from here.");
-            LogChatDrawerImageDiagnosticsAsync();
-            RefreshChatDrawerAssetsAsync();
+            _ = DiagnoseChatGptImageCandidatesAsync();
+            _ = RefreshChatDrawerAssetsAsync();
         }
     }
 }

@@ -310,6 +310,10 @@ public sealed partial class MainWindow
                     MarkChatGptReady();
                 }
             }
+            else if (message.Contains("page-state", StringComparison.Ordinal))
+            {
+                _canGenerate = JsonSerializer.Deserialize<PageStateMessage>(message, _jsonSerializerOptions)?.CanGenerate == true;
+            }
             else if (message.Contains("preview-ready", StringComparison.Ordinal))
             {
                 _isPreviewReady = true;
@@ -435,7 +439,7 @@ public sealed partial class MainWindow
                     return false;
                 }
 
-                var image = await CreateBitmapImageFromDataUrlAsync(payload.DataUrl);
+                var image = await CreateBitmapFromDataUrlAsync(payload.DataUrl);
                 if (image is null)
                 {
                     return false;

@@ -151,7 +151,7 @@
   };
   const loadImage = (dataUrl) => {
     const img = new Image();
-    img.onload = render;
+    img.onload = () => render();
     img.src = dataUrl;
     return img;
   };
@@ -322,12 +322,14 @@
     return canvas;
   };
 
-  function render() {
-    const ratio = window.devicePixelRatio || 1;
+  // print: for the host's PDF, pages at their real size in millimetres, without guides.
+  function render(print = false) {
+    const ratio = print ? EXPORT_DPI / 25.4 / SCREEN_SCALE : window.devicePixelRatio || 1;
     pagesHost.replaceChildren(...doc.pages.map((page, index) => {
-      const canvas = pageCanvas(page, SCREEN_SCALE * ratio, true);
-      canvas.style.width = canvas.width / ratio + "px";
-      canvas.style.height = canvas.height / ratio + "px";
+      const canvas = pageCanvas(page, SCREEN_SCALE * ratio, !print);
+      const s = page.settings;
+      canvas.style.width = print ? `${s.pageWidth + 2 * s.bleed}mm` : canvas.width / ratio + "px";
+      canvas.style.height = print ? `${s.pageHeight + 2 * s.bleed}mm` : canvas.height / ratio + "px";
       canvas.dataset.index = index;
       canvas.className = index === doc.current ? "current" : "";
       return canvas;
@@ -516,6 +518,8 @@
 
   doc.pages.push(newPage(DEFAULTS));
   changed();
-  window.addEventListener("resize", render);
+  window.addEventListener("resize", () => render());
+  window.addEventListener("beforeprint", () => render(true));
+  window.addEventListener("afterprint", () => render());
   post({ type: "preview-ready" });
 })();

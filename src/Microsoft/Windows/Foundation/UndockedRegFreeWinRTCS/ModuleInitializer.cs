@@ -7,6 +7,6 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
 /// </summary>
 internal static class AutoInitialize
 {
-    [System.Runtime.CompilerServices.ModuleInitializer]
+    [global::System.Runtime.CompilerServices.ModuleInitializer]
     internal static void AccessWindowsAppSDK() => NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
 }

@@ -1,11 +1,11 @@
 // Opens src/Web/index.html from disk in Debian's chromium with a small window.chrome.webview
 // stand-in: window.posted records what the page posts, window.deliver(message) sends a host message.
+// openPage(url) opens another page the same way.
 import { chromium } from "playwright-core";
-import { fileURLToPath } from "node:url";
 
 const pageUrl = new URL("../../src/Web/index.html", import.meta.url).href;
 
-export async function openPage() {
+export async function openPage(url = pageUrl) {
   const browser = await chromium.launch({
     executablePath: process.env.CHROMIUM_PATH || "/usr/bin/chromium",
     args: ["--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run"],
@@ -21,8 +21,6 @@ export async function openPage() {
     };
     window.deliver = (message) => listeners.forEach((listener) => listener({ data: message }));
   });
-  await page.goto(pageUrl);
+  await page.goto(url);
   return { browser, page };
 }
-
-export const fixturePath = (name) => fileURLToPath(new URL(name, import.meta.url));

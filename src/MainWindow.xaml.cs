@@ -81,6 +81,8 @@ public sealed partial class MainWindow : Window
     private bool _isAutomaticGenerationRunning;
     private bool _isAnimaGenerationRunning;
     private bool _canGenerate;
+    private bool _isRefreshingChatAssets;
+    private List<string> _chatAssetSources = new();
 
     public ObservableCollection<BubblePresetItem> BubblePresets { get; } = new();
 
@@ -100,8 +102,20 @@ public sealed partial class MainWindow : Window
         AiProviderBox.ItemsSource = AiProviders.Select(provider => provider.DisplayName).ToList();
         AiProviderBox.SelectedIndex = 0;
         ApplySettings(new PanelGenerationSettings());
+        // Chat sites add images without navigating, so the open drawer looks for new ones now and then.
+        var chatAssetTimer = DispatcherQueue.CreateTimer();
+        chatAssetTimer.Interval = TimeSpan.FromSeconds(3);
+        chatAssetTimer.Tick += async (_, _) =>
+        {
+            if (ChatDrawer.Visibility == Visibility.Visible)
+            {
+                await RefreshChatDrawerAssetsAsync();
+            }
+        };
+        chatAssetTimer.Start();
         Closed += (_, _) =>
         {
+            chatAssetTimer.Stop();
             _animaLifetimeCancellation.Cancel();
             _mangaPlanner.Dispose();
             _animaInferenceService.Dispose();
@@ -238,8 +252,6 @@ public sealed partial class MainWindow : Window
     /// the rest of the time the WebView takes the mouse and its own file drops.
     /// </summary>
     private void DragList_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args) => PreviewDropTarget.Visibility = Visibility.Collapsed;
-
-    private void PreviewDropTarget_DragLeave(object sender, DragEventArgs e) => PreviewDropTarget.Visibility = Visibility.Collapsed;
 
     private void PreviewDropTarget_DragOver(object sender, DragEventArgs e) => e.AcceptedOperation = DataPackageOperation.Copy;
 
@@ -549,7 +561,7 @@ public sealed partial class MainWindow : Window
     private async void AiProviderBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // The constructor's first selection comes before the drawer is ever opened.
-        if (ChatGptWebView is null || ChatDrawer.Visibility != Visibility.Visible)
+        if (ChatDrawer.Visibility != Visibility.Visible)
         {
             return;
         }
@@ -576,8 +588,10 @@ public sealed partial class MainWindow : Window
             ChatGptProgressRing.IsActive = true;
             ChatGptWebView.CoreWebView2?.Navigate(provider.Url);
         }
-        else if (primeAfterNavigation && _isChatGptReady)
+        else if (_isChatGptReady && (primeAfterNavigation || !_isDragReady))
         {
+            // The page is loaded: the bridge reports its state again, in case it spoke before
+            // the drawer listened.
             await RevealChatGptReadyAsync();
         }
     }
@@ -647,11 +661,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task RefreshChatDrawerAssetsAsync()
     {
-        if (ChatGptWebView.CoreWebView2 is null || !_isChatGptReady)
+        if (ChatGptWebView.CoreWebView2 is null || !_isChatGptReady || _isRefreshingChatAssets)
         {
             return;
         }
 
+        _isRefreshingChatAssets = true;
         try
         {
             const string script = """
@@ -662,14 +677,22 @@ public sealed partial class MainWindow : Window
   .slice(-12))();
 """;
             List<string> sources = JsonSerializer.Deserialize<List<string>>(await ChatGptWebView.CoreWebView2.ExecuteScriptAsync(script)) ?? new List<string>();
-            if (sources.SequenceEqual(ChatDrawerAssets.Select(asset => asset.Id)))
+            if (sources.SequenceEqual(_chatAssetSources))
             {
                 return;
             }
 
+            _chatAssetSources = sources;
+            Dictionary<string, ChatDrawerAssetItem> known = ChatDrawerAssets.ToDictionary(asset => asset.Id);
             ChatDrawerAssets.Clear();
             foreach (string source in sources)
             {
+                if (known.TryGetValue(source, out ChatDrawerAssetItem loaded))
+                {
+                    ChatDrawerAssets.Add(loaded);
+                    continue;
+                }
+
                 HostDroppedFile file = TryCreateDroppedFileFromDataUrl(source, out HostDroppedFile decoded) ? decoded : await TryDownloadImageAsync(source);
                 BitmapImage image = file is null ? null : await CreateBitmapFromDataUrlAsync(file.DataUrl);
                 if (image is not null)
@@ -685,6 +708,10 @@ public sealed partial class MainWindow : Window
         catch (Exception exception)
         {
             TraceDragBridge("chat drawer assets could not be read: " + GetBriefErrorMessage(exception));
+        }
+        finally
+        {
+            _isRefreshingChatAssets = false;
         }
     }
 

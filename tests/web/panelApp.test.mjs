@@ -14,18 +14,19 @@ const PIXEL = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcS
 
 test("generate lays the asked panels inside the inner frame in reading order", async () => {
   await reset();
+  // A landscape frame 180 x 125 mm with verticalRatio 0 splits three panels into one row.
+  const settings = { noOfPanels: 3, vanishing: 0, verticalRatio: 0, pageWidth: 210, pageHeight: 148, innerWidth: 180, innerHeight: 125 };
   for (const readingOrderLeft of [true, false]) {
     await app(() => window.panelApp.clearPage());
-    const panels = await app(([left]) => {
-      window.panelApp.generate({ noOfPanels: 6, vanishing: 0, dynamic: 0, verticalRatio: 0, readingOrderLeft: left });
+    const panels = await app(([s]) => {
+      window.panelApp.generate(s);
       return window.panelApp.doc.pages[0].panels.map((p) => p.poly);
-    }, readingOrderLeft);
-    assert.equal(panels.length, 6);
-    // Default page 148 x 210 with a 125 x 180 frame, wider margin on the left page's right side.
-    for (const [x, y] of panels.flat()) assert.ok(x >= 9.2 - 1e-6 && x <= 134.2 + 1e-6 && y >= 15 - 1e-6 && y <= 195 + 1e-6);
-    const centres = panels.map((poly) => [poly.reduce((s, p) => s + p[0], 0) / 4, poly.reduce((s, p) => s + p[1], 0) / 4]);
-    const firstRow = centres.filter(([, y]) => Math.abs(y - centres[0][1]) < 1);
-    if (firstRow.length > 1) assert.ok(readingOrderLeft ? firstRow[0][0] < firstRow[1][0] : firstRow[0][0] > firstRow[1][0]);
+    }, { ...settings, readingOrderLeft });
+    assert.equal(panels.length, 3);
+    // The wider margin lies on the binding side, right of a left page: x 12..192, y 11.5..136.5.
+    for (const [x, y] of panels.flat()) assert.ok(x >= 12 - 1e-6 && x <= 192 + 1e-6 && y >= 11.5 - 1e-6 && y <= 136.5 + 1e-6);
+    const centres = panels.map((poly) => poly.reduce((sum, p) => sum + p[0], 0) / 4);
+    assert.deepEqual(centres, [...centres].sort((a, b) => (readingOrderLeft ? a - b : b - a)));
   }
   assert.deepEqual(await lastState(), { type: "page-state", canGenerate: false });
 });

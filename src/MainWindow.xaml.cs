@@ -409,10 +409,6 @@ public sealed partial class MainWindow : Window
     private static byte[] DecodeRasterDataUrl(string dataUrl) =>
         TryDecodeDataUrlBytes(dataUrl, out byte[] bytes) ? bytes : throw new InvalidOperationException("The preview returned no image.");
 
-    /// <summary>
-    /// Text fields bind OneTime, so later changes to them don't show; PreviewImage binds OneWay so
-    /// a preview assigned afterwards still appears.
-    /// </summary>
     // ---- automatic manga and ANIMA panels ----
 
     private sealed record AutomaticPanelTarget(int PanelId, int Width, int Height);
@@ -566,14 +562,14 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        _isChatGptReady = false;
         UpdateAiProviderUi();
         await EnsureChatGptInitializedAsync(false);
     }
 
     /// <summary>
-    /// Navigates when the drawer shows another site than the chosen provider; otherwise, when asked
-    /// to prime, applies zoom and the bridge to the loaded page again.
+    /// Navigates when the drawer shows another site than the chosen provider; otherwise, on a loaded
+    /// page, when asked to prime or while the bridge has not said it is ready, applies zoom and the
+    /// bridge again.
     /// </summary>
     private async Task NavigateToCurrentAiProviderAsync(bool primeAfterNavigation)
     {
@@ -843,6 +839,10 @@ public sealed partial class MainWindow : Window
 })();
 """;
 
+    /// <summary>
+    /// Text fields bind OneTime, so later changes to them don't show; PreviewImage binds OneWay so
+    /// a preview assigned afterwards still appears.
+    /// </summary>
     private const string BubblePresetItemTemplateXaml = """
         <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
             <Border>

@@ -325,8 +325,9 @@
   // print: for the host's PDF, pages at their real size in millimetres, without guides.
   function render(print = false) {
     const ratio = print ? EXPORT_DPI / 25.4 / SCREEN_SCALE : window.devicePixelRatio || 1;
+    // Canvases are reused, so a double-click's second click lands on the element of its first.
     pagesHost.replaceChildren(...doc.pages.map((page, index) => {
-      const canvas = pageCanvas(page, SCREEN_SCALE * ratio, !print);
+      const canvas = pageCanvas(page, SCREEN_SCALE * ratio, !print, pagesHost.children[index]);
       const s = page.settings;
       canvas.style.width = print ? `${s.pageWidth + 2 * s.bleed}mm` : canvas.width / ratio + "px";
       canvas.style.height = print ? `${s.pageHeight + 2 * s.bleed}mm` : canvas.height / ratio + "px";

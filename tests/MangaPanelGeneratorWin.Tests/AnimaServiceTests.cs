@@ -33,4 +33,14 @@ public sealed class AnimaServiceTests
             service.GenerateAsync("a cat", "", 770, 512, null!, null!, CancellationToken.None));
         Assert.Contains("not a multiple of 8", error.Message);
     }
+
+    [Fact]
+    public async Task GenerateAsync_stops_when_cancelled()
+    {
+        using var service = new AnimaService();
+        using var cancellation = new CancellationTokenSource();
+        cancellation.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            service.GenerateAsync("a cat", "", 512, 512, null!, null!, cancellation.Token));
+    }
 }

@@ -85,17 +85,45 @@ test("exportBubblePreviewImages draws all 20 presets", async () => {
   assert.ok(previews.every((p) => p.dataUrl.startsWith("data:image/png;base64,")));
 });
 
-test("host-drop puts an image or a balloon into the panel under the point, or reports an error", async () => {
+test("drops put an image or a balloon into the panel under the point, or report an error", async () => {
   await reset();
   await app(() => window.panelApp.generate({ noOfPanels: 1, vanishing: 0 }));
   const box = await page.locator("#pages canvas").boundingBox();
   const centre = { x: box.x + box.width / 2, y: box.y + box.height / 2 };
   await app(([p, url]) => window.deliver({ type: "host-drop", x: p.x, y: p.y, files: [{ name: "a.png", contentType: "image/png", dataUrl: url }], presetId: null }), centre, PIXEL);
   await app(([p]) => window.deliver({ type: "host-drop", x: p.x, y: p.y, files: [], presetId: "scream-burst" }), centre);
-  const panel = await app(() => { const p = window.panelApp.doc.pages[0].panels[0]; return { image: p.image?.src, balloons: p.balloons.map((b) => b.presetId) }; });
-  assert.deepEqual(panel, { image: PIXEL, balloons: ["scream-burst"] });
+  const panel = () => app(() => { const p = window.panelApp.doc.pages[0].panels[0]; return { image: p.image?.src, balloons: p.balloons.map((b) => b.text) }; });
+  assert.deepEqual(await panel(), { image: PIXEL, balloons: ["...!"] });
   await app(() => window.deliver({ type: "host-drop", x: 2, y: 2, files: [], presetId: "speech-oval" }));
   assert.equal((await app(() => window.posted.at(-1))).type, "host-drop-error");
+
+  // A plain HTML5 file drop takes the same path.
+  const dropped = await app(async ([p]) => {
+    const canvas = Object.assign(document.createElement("canvas"), { width: 2, height: 2 });
+    const blob = await new Promise((done) => canvas.toBlob(done, "image/png"));
+    const transfer = new DataTransfer();
+    transfer.items.add(new File([blob], "b.png", { type: "image/png" }));
+    document.elementFromPoint(p.x, p.y).dispatchEvent(new DragEvent("drop", { bubbles: true, cancelable: true, dataTransfer: transfer, clientX: p.x, clientY: p.y }));
+    return canvas.toDataURL("image/png");
+  }, centre);
+  await page.waitForFunction((url) => window.panelApp.doc.pages[0].panels[0].image.src === url, dropped, { timeout: 2000 });
+
+  // Double-clicking the balloon edits its text.
+  page.once("dialog", (dialog) => dialog.accept("Edited!"));
+  await page.mouse.dblclick(centre.x, centre.y);
+  assert.deepEqual((await panel()).balloons, ["Edited!"]);
+});
+
+test("the selected panel's buttons ask for ANIMA and for the panel export", async () => {
+  const [{ pageId, panels: [{ panelId }] }] = await app(() => window.panelApp.createAutomaticDocument([{ noOfPanels: 1, vanishing: 0 }]));
+  const box = await page.locator("#pages canvas").boundingBox();
+  await page.mouse.click(box.x + box.width / 2, box.y + box.height / 2);
+  await page.click("#animaButton");
+  await page.click("#exportButton");
+  assert.deepEqual(await app(() => window.posted.slice(-2)), [
+    { type: "generate-anima-request", pageId, panelId },
+    { type: "panel-export", pageId, panelId, automaticBalloons: [] },
+  ]);
 });
 
 test("placePanelImage and anima-preview update the panel", async () => {

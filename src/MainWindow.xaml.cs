@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using MangaPanelGeneratorWin.Models;
@@ -385,6 +384,10 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>A data URL decoded, anything else downloaded; null when neither gives an image.</summary>
+    private static async Task<HostDroppedFile> LoadImageReferenceAsync(string reference) =>
+        TryCreateDroppedFileFromDataUrl(reference, out HostDroppedFile decoded) ? decoded : await TryDownloadImageAsync(reference);
+
     private static bool TryDecodeDataUrlBytes(string dataUrl, out byte[] bytes)
     {
         bytes = null;
@@ -689,7 +692,7 @@ public sealed partial class MainWindow : Window
                     continue;
                 }
 
-                HostDroppedFile file = TryCreateDroppedFileFromDataUrl(source, out HostDroppedFile decoded) ? decoded : await TryDownloadImageAsync(source);
+                HostDroppedFile file = await LoadImageReferenceAsync(source);
                 BitmapImage image = file is null ? null : await CreateBitmapFromDataUrlAsync(file.DataUrl);
                 if (image is not null)
                 {
@@ -781,7 +784,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        HostDroppedFile file = TryCreateDroppedFileFromDataUrl(candidate.Src, out HostDroppedFile decoded) ? decoded : await TryDownloadImageAsync(candidate.Src);
+        HostDroppedFile file = await LoadImageReferenceAsync(candidate.Src);
         if (file is null)
         {
             TraceDragBridge("debug auto-drop found no image at " + candidate.Src);

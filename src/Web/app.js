@@ -133,18 +133,23 @@
     });
   }
 
-  const newPage = (settings, side) => {
+  // A page added on one side of the spread keeps that side.
+  const withSide = (page, settings) => {
     const s = settingsOf(settings);
-    return { id: nextId++, side, settings: { ...s, isLeftPage: side ? side === "left" : s.isLeftPage }, panels: [] };
+    return { ...s, isLeftPage: page.side ? page.side === "left" : s.isLeftPage };
+  };
+  const newPage = (settings, side) => {
+    const page = { id: nextId++, side, panels: [] };
+    page.settings = withSide(page, settings);
+    return page;
   };
   const fillPage = (page, settings) => {
-    // A page added on one side of the spread keeps that side.
-    const s = settingsOf(settings);
-    page.settings = { ...s, isLeftPage: page.side ? page.side === "left" : s.isLeftPage };
+    page.settings = withSide(page, settings);
     const random = seeded((Math.random() * 4294967296) >>> 0);
     page.panels = layout(page.settings, random).map((poly) => ({ id: nextId++, poly, image: null, preview: null, busy: false, balloons: [], automaticBalloons: [] }));
   };
   const currentPage = () => doc.pages[doc.current];
+  const selectedPage = () => doc.selected && doc.pages.find((p) => p.panels.includes(doc.selected));
   const findPanel = (pageId, panelId) => {
     const page = doc.pages.find((p) => p.id === Number(pageId));
     return page && page.panels.find((p) => p.id === Number(panelId));
@@ -335,11 +340,11 @@
       canvas.className = index === doc.current ? "current" : "";
       return canvas;
     }));
-    const selectedPage = doc.selected && doc.pages.find((p) => p.panels.includes(doc.selected));
-    tools.style.display = selectedPage ? "flex" : "none";
-    if (selectedPage) {
-      const rect = pagesHost.children[doc.pages.indexOf(selectedPage)].getBoundingClientRect();
-      const box = bbox(doc.selected.poly), s = selectedPage.settings;
+    const page = selectedPage();
+    tools.style.display = page ? "flex" : "none";
+    if (page) {
+      const rect = pagesHost.children[doc.pages.indexOf(page)].getBoundingClientRect();
+      const box = bbox(doc.selected.poly), s = page.settings;
       tools.style.left = window.scrollX + rect.left + (Math.max(box.x, -s.bleed) + s.bleed) * SCREEN_SCALE + 4 + "px";
       tools.style.top = window.scrollY + rect.top + (Math.max(box.y, -s.bleed) + s.bleed) * SCREEN_SCALE + 4 + "px";
     }
@@ -407,14 +412,12 @@
     reader.onload = () => dropAt(clientX, clientY, [{ name: images[0].name, contentType: images[0].type, dataUrl: reader.result }]);
     reader.readAsDataURL(images[0]);
   });
-  document.getElementById("animaButton").addEventListener("click", () => {
-    const page = doc.pages.find((p) => p.panels.includes(doc.selected));
-    if (page) post({ type: "generate-anima-request", pageId: page.id, panelId: doc.selected.id });
-  });
-  document.getElementById("exportButton").addEventListener("click", () => {
-    const page = doc.pages.find((p) => p.panels.includes(doc.selected));
-    if (page) post({ type: "panel-export", pageId: page.id, panelId: doc.selected.id, automaticBalloons: doc.selected.automaticBalloons });
-  });
+  const postForSelected = (type, extra) => {
+    const page = selectedPage();
+    if (page) post({ type, pageId: page.id, panelId: doc.selected.id, ...extra });
+  };
+  document.getElementById("animaButton").addEventListener("click", () => postForSelected("generate-anima-request"));
+  document.getElementById("exportButton").addEventListener("click", () => postForSelected("panel-export", { automaticBalloons: doc.selected.automaticBalloons }));
   window.chrome?.webview?.addEventListener("message", (event) => {
     const message = event.data || {};
     if (message.type === "host-drop") {

@@ -124,12 +124,25 @@
     split(quad, Math.max(1, Math.round(s.noOfPanels)));
     // Vanishing: some panels that touch the frame bleed off the page edge on those sides.
     const eps = 0.01;
+    const outX = (x) => (Math.abs(x - frame.x) < eps ? -s.bleed : Math.abs(x - frame.x - frame.w) < eps ? s.pageWidth + s.bleed : null);
+    const outY = (y) => (Math.abs(y - frame.y) < eps ? -s.bleed : Math.abs(y - frame.y - frame.h) < eps ? s.pageHeight + s.bleed : null);
     return out.map((poly) => {
       if (random() >= s.vanishing / 20) return poly;
-      return poly.map(([x, y]) => [
-        Math.abs(x - frame.x) < eps ? -s.bleed : Math.abs(x - frame.x - frame.w) < eps ? s.pageWidth + s.bleed : x,
-        Math.abs(y - frame.y) < eps ? -s.bleed : Math.abs(y - frame.y - frame.h) < eps ? s.pageHeight + s.bleed : y,
-      ]);
+      // A corner on one frame side slides out along its gutter side, so that side keeps its line and
+      // the panel grows only outwards; a corner of the frame itself goes to the bleed's corner.
+      const grown = poly.map(([x, y], i) => {
+        const toX = outX(x), toY = outY(y);
+        const across = [poly[(i + 3) % 4], poly[(i + 1) % 4]].find(([nx, ny]) => (toX !== null ? outX(nx) !== toX : outY(ny) !== toY));
+        if (!across || (toX === null) === (toY === null)) return [toX ?? x, toY ?? y];
+        const [gx, gy] = across;
+        return lerp(across, [x, y], toX !== null ? (toX - gx) / (x - gx) : (toY - gy) / (y - gy));
+      });
+      // Gutters that close in towards the edge would cross before reaching it: that panel stays inside.
+      const turned = grown.some(([x, y], i) => {
+        const [nx, ny] = grown[(i + 1) % 4], [px, py] = poly[i], [qx, qy] = poly[(i + 1) % 4];
+        return (nx - x) * (qx - px) + (ny - y) * (qy - py) < 0;
+      });
+      return turned ? poly : grown;
     });
   }
 
@@ -334,8 +347,10 @@
     pagesHost.replaceChildren(...doc.pages.map((page, index) => {
       const canvas = pageCanvas(page, SCREEN_SCALE * ratio, !print, pagesHost.children[index]);
       const s = page.settings;
-      canvas.style.width = print ? `${s.pageWidth + 2 * s.bleed}mm` : canvas.width / ratio + "px";
-      canvas.style.height = print ? `${s.pageHeight + 2 * s.bleed}mm` : canvas.height / ratio + "px";
+      // A page taller or wider than the paper's printable area is scaled down to fit on one sheet.
+      const w = s.pageWidth + 2 * s.bleed, h = s.pageHeight + 2 * s.bleed;
+      canvas.style.width = print ? `min(${w}mm, 100vw, ${(100 * w) / h}vh)` : canvas.width / ratio + "px";
+      canvas.style.height = print ? "auto" : canvas.height / ratio + "px";
       canvas.dataset.index = index;
       canvas.className = index === doc.current ? "current" : "";
       return canvas;
@@ -345,8 +360,13 @@
     if (page) {
       const rect = pagesHost.children[doc.pages.indexOf(page)].getBoundingClientRect();
       const box = bbox(doc.selected.poly), s = page.settings;
-      tools.style.left = window.scrollX + rect.left + (Math.max(box.x, -s.bleed) + s.bleed) * SCREEN_SCALE + 4 + "px";
-      tools.style.top = window.scrollY + rect.top + (Math.max(box.y, -s.bleed) + s.bleed) * SCREEN_SCALE + 4 + "px";
+      // The buttons sit at the panel's top-left, moved down below any balloon of the page they would
+      // cover, so that a double-click on a balloon reaches it.
+      const w = tools.offsetWidth / SCREEN_SCALE, h = tools.offsetHeight / SCREEN_SCALE, x = Math.max(box.x, -s.bleed) + 4 / SCREEN_SCALE;
+      let y = Math.max(box.y, -s.bleed) + 4 / SCREEN_SCALE;
+      for (let b; (b = page.panels.flatMap((p) => p.balloons).find((o) => o.x < x + w && x < o.x + o.w && o.y < y + h && y < o.y + o.h)); ) y = b.y + b.h + 1;
+      tools.style.left = window.scrollX + rect.left + (x + s.bleed) * SCREEN_SCALE + "px";
+      tools.style.top = window.scrollY + rect.top + (y + s.bleed) * SCREEN_SCALE + "px";
     }
   }
   const changed = () => { render(); notifyPageState(); };
@@ -457,7 +477,9 @@
       const jpeg = /^jpe?g$/i.test(format || "");
       return pageCanvas(page, EXPORT_DPI / 25.4, false).toDataURL(jpeg ? "image/jpeg" : "image/png", 0.92);
     },
-    exportPanelImage(pageId, panelId, balloons) {
+    // Draws the balloons the panel holds now, as the page shows them; the automatic ones the host
+    // passes back are among them already.
+    exportPanelImage(pageId, panelId) {
       const page = doc.pages.find((p) => p.id === Number(pageId));
       const panel = findPanel(pageId, panelId);
       if (!panel) return null;
@@ -468,7 +490,7 @@
       const ctx = canvas.getContext("2d");
       ctx.setTransform(scale, 0, 0, scale, -box.x * scale, -box.y * scale);
       drawPanel(ctx, panel, page.settings, false);
-      (balloons || []).forEach((b) => drawBalloon(ctx, placeAutomatic(panel, b), 0.35));
+      panel.balloons.forEach((b) => drawBalloon(ctx, b, 0.35));
       return canvas.toDataURL("image/png");
     },
     createAutomaticDocument(pages) {

@@ -136,3 +136,75 @@ test("placePanelImage and anima-preview update the panel", async () => {
   assert.deepEqual(await state(), { image: PIXEL, preview: null, busy: false });
   assert.equal(await app(([a, url]) => window.panelApp.placePanelImage(a, 9999, { dataUrl: url }, []), pageId, PIXEL), false);
 });
+
+test("bleeding panels never overlap a neighbour", async () => {
+  const overlaps = await app(() => {
+    // Convex panels overlap unless some side of one separates them (with 0.01 mm to spare).
+    const apart = (a, b) => [a, b].some((poly) => poly.some(([px, py], i) => {
+      const [qx, qy] = poly[(i + 1) % poly.length], along = ([x, y]) => x * (qy - py) - y * (qx - px);
+      const [sa, sb] = [a.map(along), b.map(along)];
+      return Math.max(...sa) <= Math.min(...sb) + 0.01 || Math.max(...sb) <= Math.min(...sa) + 0.01;
+    }));
+    let count = 0;
+    for (let i = 0; i < 400; i++) {
+      window.panelApp.clearPage();
+      window.panelApp.generate({ noOfPanels: 3 + (i % 6), dynamic: i % 2 ? 5 : 10, vanishing: i % 2 ? 5 : 10 });
+      const polys = window.panelApp.doc.pages[0].panels.map((p) => p.poly);
+      count += polys.filter((a, j) => polys.some((b, k) => k > j && !apart(a, b))).length;
+    }
+    return count;
+  });
+  assert.equal(overlaps, 0);
+});
+
+test("pages that overflow the view can all be scrolled to; a single page stays centred", async () => {
+  await reset();
+  const edges = () => app(() => [...document.querySelectorAll("#pages canvas")].map((c) => c.getBoundingClientRect()).map((r) => [r.left, innerWidth - r.right]));
+  const [[left, right]] = await edges();
+  assert.ok(Math.abs(left - right) < 1);
+  await app(() => { window.panelApp.addPage("left", {}); window.panelApp.addPage("right", {}); window.scrollTo(0, 0); });
+  assert.ok((await edges())[0][0] >= 0);
+});
+
+test("printing to PDF puts each page whole on one white sheet", async () => {
+  const b5 = { pageWidth: 182, pageHeight: 257, innerWidth: 160, innerHeight: 230 };
+  await app(([s]) => window.panelApp.createAutomaticDocument([s, s, s]), b5);
+  const pdf = await page.pdf({ format: "Letter", margin: { top: "1cm", right: "1cm", bottom: "1cm", left: "1cm" }, printBackground: true });
+  assert.equal(pdf.toString("latin1").match(/\/Type\s*\/Page\b/g).length, 3);
+  await page.emulateMedia({ media: "print" });
+  assert.equal(await app(() => getComputedStyle(document.documentElement).backgroundColor), "rgb(255, 255, 255)");
+  await page.emulateMedia({ media: null });
+});
+
+test("double-clicking a balloon at the panel's top-left edits it, not the buttons", async () => {
+  await reset();
+  await app(() => window.panelApp.generate({ noOfPanels: 1, vanishing: 0 }));
+  const rect = await page.locator("#pages canvas").boundingBox();
+  // A balloon dropped 8 x 4 mm into the panel's top-left corner, where the buttons used to sit.
+  const [x, y] = await app(([r]) => { const [[px, py]] = window.panelApp.doc.pages[0].panels[0].poly; return [r.x + (px + 13) * 3, r.y + (py + 9) * 3]; }, rect);
+  await app(([px, py]) => window.deliver({ type: "host-drop", x: px, y: py, files: [], presetId: "speech-oval" }), x, y);
+  await page.mouse.click(rect.x + 2, rect.y + 2);
+  page.once("dialog", (dialog) => dialog.accept("Edited!"));
+  await page.mouse.dblclick(x, y);
+  assert.deepEqual(await app(() => window.panelApp.doc.pages[0].panels[0].balloons.map((b) => b.text)), ["Edited!"]);
+  assert.ok(!(await app(() => window.posted.some((m) => m.type === "generate-anima-request"))));
+});
+
+test("the panel sent to the chat shows the balloons it holds now", async () => {
+  const [{ pageId, panels: [{ panelId }] }] = await app(() => window.panelApp.createAutomaticDocument([{ noOfPanels: 1, vanishing: 0 }]));
+  await app(([a, b]) => window.panelApp.addAutomaticBalloonsToPanel(a, b, [{ presetId: "speech-oval", text: "Hi", placement: "top-left", speakerPlacement: "bottom-left" }]), pageId, panelId);
+  const box = await page.locator("#pages canvas").boundingBox();
+  const centre = { x: box.x + box.width / 2, y: box.y + box.height / 2 };
+  await page.mouse.click(centre.x, centre.y);
+  // As the host does: the button's message hands its automaticBalloons back to exportPanelImage.
+  const exported = async () => {
+    await page.click("#exportButton");
+    return app(([a, b]) => window.panelApp.exportPanelImage(a, b, window.posted.at(-1).automaticBalloons), pageId, panelId);
+  };
+  const first = await exported();
+  await app(() => { window.panelApp.doc.pages[0].panels[0].balloons[0].text = "Bye"; });
+  const edited = await exported();
+  assert.notEqual(edited, first);
+  await app(([p]) => window.deliver({ type: "host-drop", x: p.x, y: p.y, files: [], presetId: "scream-burst" }), centre);
+  assert.notEqual(await exported(), edited);
+});

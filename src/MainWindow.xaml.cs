@@ -247,10 +247,15 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The drop target covers the preview only while an item of the window's own lists is dragged;
-    /// the rest of the time the WebView takes the mouse and its own file drops.
+    /// The drop target covers the preview only while something is dragged over it, an item of the
+    /// window's own lists or anything from outside the window; the rest of the time the WebView takes
+    /// the mouse.
     /// </summary>
     private void DragList_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args) => PreviewDropTarget.Visibility = Visibility.Collapsed;
+
+    private void PreviewArea_DragEnter(object sender, DragEventArgs e) => PreviewDropTarget.Visibility = Visibility.Visible;
+
+    private void PreviewDropTarget_DragLeave(object sender, DragEventArgs e) => PreviewDropTarget.Visibility = Visibility.Collapsed;
 
     private void PreviewDropTarget_DragOver(object sender, DragEventArgs e) => e.AcceptedOperation = DataPackageOperation.Copy;
 
@@ -374,8 +379,9 @@ public sealed partial class MainWindow : Window
                 return null;
             }
 
-            string name = Path.GetFileName(uri.LocalPath);
-            return CreateDroppedFile(string.IsNullOrWhiteSpace(name) ? $"downloaded-image-{DateTime.Now:yyyyMMdd-HHmmss}" : name, contentType, await response.Content.ReadAsByteArrayAsync());
+            // The extension follows the content type, as for data URLs, so a saved copy reads as an image.
+            string name = Path.GetFileNameWithoutExtension(uri.LocalPath);
+            return CreateDroppedFile($"{(string.IsNullOrWhiteSpace(name) ? $"downloaded-image-{DateTime.Now:yyyyMMdd-HHmmss}" : name)}.{contentType[6..]}", contentType, await response.Content.ReadAsByteArrayAsync());
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
@@ -729,7 +735,8 @@ public sealed partial class MainWindow : Window
             var deferral = request.GetDeferral();
             try
             {
-                string path = Path.Combine(Path.GetTempPath(), "MangaPanelGeneratorWin", SanitizeFileName(asset.Name));
+                // The extension comes from the content type, so a name cut short by sanitizing keeps it.
+                string path = Path.Combine(Path.GetTempPath(), "MangaPanelGeneratorWin", Path.ChangeExtension(SanitizeFileName(asset.Name), asset.ContentType[6..]));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 await File.WriteAllBytesAsync(path, bytes);
                 request.SetData(new List<IStorageItem> { await StorageFile.GetFileFromPathAsync(path) });

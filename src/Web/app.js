@@ -363,8 +363,9 @@
       // The buttons sit at the panel's top-left, moved down below any balloon of the page they would
       // cover, so that a double-click on a balloon reaches it.
       const w = tools.offsetWidth / SCREEN_SCALE, h = tools.offsetHeight / SCREEN_SCALE, x = Math.max(box.x, -s.bleed) + 4 / SCREEN_SCALE;
+      const balloons = page.panels.flatMap((p) => p.balloons);
       let y = Math.max(box.y, -s.bleed) + 4 / SCREEN_SCALE;
-      for (let b; (b = page.panels.flatMap((p) => p.balloons).find((o) => o.x < x + w && x < o.x + o.w && o.y < y + h && y < o.y + o.h)); ) y = b.y + b.h + 1;
+      for (let b; (b = balloons.find((o) => o.x < x + w && x < o.x + o.w && o.y < y + h && y < o.y + o.h)); ) y = b.y + b.h + 1;
       tools.style.left = window.scrollX + rect.left + (x + s.bleed) * SCREEN_SCALE + "px";
       tools.style.top = window.scrollY + rect.top + (y + s.bleed) * SCREEN_SCALE + "px";
     }

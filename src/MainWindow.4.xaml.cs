@@ -25,9 +25,14 @@ public sealed partial class MainWindow
 {
     private async Task ShowGenerateAnimaDialogAsync(int pageId, int panelId, int width, int height)
     {
-        // Only one generation may run at a time; the flag is set after the dialog closes, so two
-        // dialogs can be open together, but the second is rejected only if the first has already
-        // started.
+        // Only one dialog may be open at a time: a request that arrives while the prompt dialog is
+        // still open (a double click on the panel's button) is dropped.
+        if (_isAnimaDialogOpen)
+        {
+            return;
+        }
+
+        // Only one generation may run at a time.
         if (_isAnimaGenerationRunning)
         {
             ShowStatus(GetString("StatusAnimaAlreadyRunning"), InfoBarSeverity.Warning);
@@ -92,7 +97,10 @@ public sealed partial class MainWindow
             DefaultButton = ContentDialogButton.Primary,
         };
 
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
+        _isAnimaDialogOpen = true;
+        var dialogResult = await dialog.ShowAsync();
+        _isAnimaDialogOpen = false;
+        if (dialogResult != ContentDialogResult.Primary)
         {
             return;
         }

@@ -79,6 +79,7 @@ public sealed partial class MainWindow : Window
     private bool _isDragReady;
     private bool _isAutomaticGenerationRunning;
     private bool _isAnimaGenerationRunning;
+    private bool _isAnimaDialogOpen;
     private bool _canGenerate;
     private bool _isRefreshingChatAssets;
     private List<string> _chatAssetSources = new();

@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
 
     private static async Task<BitmapImage> CreateBitmapFromDataUrlAsync(string dataUrl)
     {
-        if (!TryDecodeDataUrlBytes(dataUrl, out byte[] array))
+        if (!TryDecodeDataUrlBytes(dataUrl, out byte[] bytes))
         {
             // Callers get null, not an exception, when the data URL cannot be decoded.
             return null;
@@ -45,10 +45,10 @@ public sealed partial class MainWindow : Window
         BitmapImage bitmapImage = new BitmapImage();
         using (InMemoryRandomAccessStream stream = new InMemoryRandomAccessStream())
         {
-            await stream.WriteAsync(array.AsBuffer());
+            await stream.WriteAsync(bytes.AsBuffer());
             // The stream position sits at the end after writing; rewinding to zero is needed or
             // SetSourceAsync reads no image data.
-            stream.Seek(0uL);
+            stream.Seek(0);
             await bitmapImage.SetSourceAsync(stream);
         }
         return bitmapImage;
@@ -79,10 +79,9 @@ public sealed partial class MainWindow : Window
         ChatGptWebView.CoreWebView2.Settings.AreDevToolsEnabled = false;
         ChatGptWebView.CoreWebView2.Settings.IsStatusBarEnabled = false;
         ChatGptWebView.CoreWebView2.WebMessageReceived += ChatGptWebView_WebMessageReceived;
-        string text = BuildChatGptBridgeScript();
         // The bridge script must be registered before the first navigation so it runs on every
         // document the view creates, including the first one.
-        await ChatGptWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(text);
+        await ChatGptWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(BuildChatGptBridgeScript());
         // The flag is set only after setup succeeds, so a failed CoreWebView2 creation lets the
         // next call retry the full setup.
         _isChatGptInitialized = true;
@@ -144,12 +143,12 @@ public sealed partial class MainWindow : Window
         }
         // Any format other than "png", compared without regard to case, is saved with the JPEG
         // extension and file type.
-        bool flag = string.Equals(format, "png", StringComparison.OrdinalIgnoreCase);
-        string text = (flag ? ".png" : ".jpg");
+        bool isPng = string.Equals(format, "png", StringComparison.OrdinalIgnoreCase);
+        string extension = isPng ? ".png" : ".jpg";
         FileSavePicker fileSavePicker = new FileSavePicker();
         fileSavePicker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
-        fileSavePicker.SuggestedFileName = string.Format(CultureInfo.CurrentCulture, GetString(flag ? "PngSuggestedFileName" : "JpegSuggestedFileName"), DateTime.Now);
-        fileSavePicker.FileTypeChoices.Add(flag ? "PNG" : "JPEG", new List<string> { text });
+        fileSavePicker.SuggestedFileName = string.Format(CultureInfo.CurrentCulture, GetString(isPng ? "PngSuggestedFileName" : "JpegSuggestedFileName"), DateTime.Now);
+        fileSavePicker.FileTypeChoices.Add(isPng ? "PNG" : "JPEG", new List<string> { extension });
         InitializeWithWindow.Initialize(fileSavePicker, WindowNative.GetWindowHandle(this));
         StorageFile file = await fileSavePicker.PickSaveFileAsync();
         if (file == null)
@@ -163,8 +162,8 @@ public sealed partial class MainWindow : Window
             string json = await PreviewWebView.CoreWebView2.ExecuteScriptAsync("window.panelApp.exportImage(" + JsonSerializer.Serialize(format) + ")");
             // ExecuteScriptAsync returns the script result as JSON, so the data URL arrives quoted
             // and must be deserialized to a plain string before decoding.
-            byte[] array = DecodeRasterDataUrl(JsonSerializer.Deserialize<string>(json));
-            await FileIO.WriteBytesAsync(file, array);
+            byte[] bytes = DecodeRasterDataUrl(JsonSerializer.Deserialize<string>(json));
+            await FileIO.WriteBytesAsync(file, bytes);
             ShowStatus(string.Format(CultureInfo.CurrentCulture, GetString("StatusRasterSaved"), file.Name), InfoBarSeverity.Success);
         }
         catch (Exception)
@@ -193,7 +192,7 @@ public sealed partial class MainWindow : Window
         {
             ApplySettings(panelGenerationSettings);
         }
-        string p = JsonSerializer.Serialize(panelGenerationSettings, _jsonSerializerOptions);
-        await PreviewWebView.CoreWebView2.ExecuteScriptAsync("window.panelApp.generate(" + p + ");");
+        string settingsJson = JsonSerializer.Serialize(panelGenerationSettings, _jsonSerializerOptions);
+        await PreviewWebView.CoreWebView2.ExecuteScriptAsync("window.panelApp.generate(" + settingsJson + ");");
     }
 }

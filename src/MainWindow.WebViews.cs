@@ -118,7 +118,7 @@ public sealed partial class MainWindow
 
         // Progress callbacks may arrive from the inference thread, so both reporters hop back to
         // the UI dispatcher before touching status or the preview.
-        var layoutLightningProgress = new Progress<string>(message =>
+        var statusProgress = new Progress<string>(message =>
             DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, () =>
                 ShowStatus(message, InfoBarSeverity.Informational)));
         // Shows the panel's pending state before the first image progress arrives; the finally
@@ -135,7 +135,7 @@ public sealed partial class MainWindow
                 negativePromptBox.Text,
                 width,
                 height,
-                layoutLightningProgress,
+                statusProgress,
                 imageProgress,
                 _animaLifetimeCancellation.Token);
 

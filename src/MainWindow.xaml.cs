@@ -19,13 +19,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed record HostDroppedFile(string Name, string ContentType, string DataUrl);
 
-    private sealed partial record HostDropMessage
+    private sealed record HostDropMessage
     {
         public IReadOnlyList<HostDroppedFile> Files { get; init; }
-    }
-
-    private sealed partial record HostDropMessage
-    {
         public string Type { get; init; } = "host-drop";
         public double X { get; init; }
         public double Y { get; init; }
